@@ -27,6 +27,31 @@ namespace CRMLib
     }
 
     /// <summary>
+    /// One column of a record and its value as text.
+    /// </summary>
+    public class ResultItem : IResultItem
+    {
+        private string columnName;
+        private string value;
+
+        #region IResultItem Members
+
+        public string ColumnName
+        {
+            get { return columnName; }
+            set { columnName = value; }
+        }
+
+        public string Value
+        {
+            get { return this.value; }
+            set { this.value = value; }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
     /// One page of data plus what the caller needs to ask for the next one.
     /// </summary>
     public class ResultQuery : IResultQuery
