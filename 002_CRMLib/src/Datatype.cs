@@ -1,8 +1,5 @@
 namespace CRMLib
 {
-    /// <summary>
-    /// OrgName is the CRM attribute type name; Length is a string's maximum length.
-    /// </summary>
     public class Datatype : IDatatype
     {
         private int precision;
