@@ -28,6 +28,13 @@ namespace CRMOnline
             : base()
         { }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && server != null)
+                server.Dispose();
+            base.Dispose(disposing);
+        }
+
         #region ICRMService Members
 
         /// <summary>
@@ -36,7 +43,10 @@ namespace CRMOnline
         /// </summary>
         public ICRMOrganization[] GetAllOrganizations(string serveraddress, string username, string password, string installmode)
         {
+            var previous = server;
             server = new CRMServer(serveraddress, username, password, null,installmode);
+            if (previous != null)
+                previous.Dispose();
             OrganizationDetailCollection organisations = server.Organisations;
             List<ICRMOrganization> orgs = new List<ICRMOrganization>();
             foreach (var org in organisations)
@@ -154,7 +164,10 @@ namespace CRMOnline
 
         public void Connect(string serveraddress, string username, string password, string installMode)
         {
+            var previous = server;
             server = new CRMServer(serveraddress, username, password, null, installMode);
+            if (previous != null)
+                previous.Dispose();
         }
 
         /// <summary>
@@ -163,7 +176,10 @@ namespace CRMOnline
         /// </summary>
         public void Connect(string serveraddress, string username, string password, string organisationId, string Uri, string installMode)
         {
+            var previous = server;
             server = new CRMServer(serveraddress, username, password, organisationId, Uri, installMode);
+            if (previous != null)
+                previous.Dispose();
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ using System.Xml;
 
 namespace MELMETIX.Accelerator
 {
-    public class CRMServer
+    public class CRMServer : IDisposable
     {
         public string ServerAddress { get; set; }
         public ClientCredentials Credentials { get; set; }
@@ -151,6 +151,11 @@ namespace MELMETIX.Accelerator
             this.service = (IOrganizationService)this.serviceProxy;
 
 
+        }
+
+        public void Dispose()
+        {
+            this.serviceProxy.Dispose();
         }
 
         private ClientCredentials GetDeviceCredentials()
