@@ -107,7 +107,7 @@ namespace MELMETIX.Accelerator
                 this.serviceProxy.EnableProxyTypes();
                 // Ten-hour timeout, so that long fetches of large pages are not cut off.
                 this.serviceProxy.Timeout = new TimeSpan(10, 0, 0);
-                this.service = (IOrganizationService)this.serviceProxy;
+                this.service = this.serviceProxy;
             }
             else
             {
@@ -122,7 +122,7 @@ namespace MELMETIX.Accelerator
 
                 this.serviceProxy.EnableProxyTypes();
                 this.serviceProxy.Timeout = new TimeSpan(10, 0, 0);
-                this.service = (IOrganizationService)this.serviceProxy;
+                this.service = this.serviceProxy;
             }
         }
 
@@ -148,7 +148,7 @@ namespace MELMETIX.Accelerator
 
             this.serviceProxy.EnableProxyTypes();
             this.serviceProxy.Timeout = new TimeSpan(10, 0, 0);
-            this.service = (IOrganizationService)this.serviceProxy;
+            this.service = this.serviceProxy;
 
 
         }
