@@ -67,16 +67,16 @@ namespace CRMOnline
         {
             if (server == null)
                 throw new Exception("server is null, please call connect() before querying entities or attributes");
-            List<CRMEntity> entites = new List<CRMEntity>();
+            List<CRMEntity> entities = new List<CRMEntity>();
             var entityMetadatas = server.ReadEntities();
             foreach (var entityMetadata in entityMetadatas)
             {
                 CRMEntity entity = new CRMEntity(entityMetadata.LogicalName, entityMetadata.LogicalName);
-                entites.Add(entity);
+                entities.Add(entity);
             }
             // Sorted by Name, which equals the logical name here, so the order matches
             // ReadEntities.
-            return entites.OrderBy(x => x.Name).ToList().ToArray();
+            return entities.OrderBy(x => x.Name).ToArray();
         }
 
         public ICRMAttribute[] GetAllAttributes(ICRMEntity entity)
@@ -102,7 +102,7 @@ namespace CRMOnline
                         attributes.Add(attribute);
                 }
             }
-            return attributes.OrderBy(x => x.Name).ToList().ToArray();
+            return attributes.OrderBy(x => x.Name).ToArray();
         }
 
         public IResultQuery GetData(string[] selectedAttributes, string entity, int amount, int page, IFilter filter, string pagingCookie)
